@@ -280,7 +280,7 @@ namespace DotNetEx.IO {
                 IPathPolicy policy = path.Policy ?? PathPolicy.Current;
                 if (policy.DirectorySeparators != null) {
                     for (int i = 0; i < policy.DirectorySeparators.Count; i++) {
-                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) break;
+                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) continue;
                         path.m_relation = path.m_relation.Replace(policy.DirectorySeparators[i], System.IO.Path.DirectorySeparatorChar);
                     }
                 }
@@ -303,7 +303,7 @@ namespace DotNetEx.IO {
                 IPathPolicy policy = path.Policy ?? PathPolicy.Current;
                 if (policy.DirectorySeparators != null) {
                     for (int i = 0; i < policy.DirectorySeparators.Count; i++) {
-                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) break;
+                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) continue;
                         path.m_relation = path.m_relation.Replace(policy.DirectorySeparators[i], System.IO.Path.DirectorySeparatorChar);
                     }
                 }
@@ -318,7 +318,7 @@ namespace DotNetEx.IO {
                 IPathPolicy policy = path.Policy ?? PathPolicy.Current;
                 if (policy.DirectorySeparators != null) {
                     for (int i = 0; i < policy.DirectorySeparators.Count; i++) {
-                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) break;
+                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) continue;
                         path.m_relation = path.m_relation.Replace(policy.DirectorySeparators[i], System.IO.Path.DirectorySeparatorChar);
                     }
                 }
@@ -338,7 +338,7 @@ namespace DotNetEx.IO {
                 IPathPolicy policy = path.Policy ?? PathPolicy.Current;
                 if (policy.DirectorySeparators != null) {
                     for (int i = 0; i < policy.DirectorySeparators.Count; i++) {
-                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) break;
+                        if (policy.DirectorySeparators[i] == System.IO.Path.DirectorySeparatorChar) continue;
                         path.m_relation = path.m_relation.Replace(policy.DirectorySeparators[i], System.IO.Path.DirectorySeparatorChar);
                     }
                 }
@@ -1027,7 +1027,7 @@ namespace DotNetEx.IO {
                     rootStr = result.Groups[policy.RootParsePatternRootGroupName].Value.Trim(); // root part of path
                     pathStr = result.Groups[policy.RootParsePatternPathGroupName].Value;    // relative part of path
                 } catch (Exception ex) {
-                    throw new RootParseException(policy, path, ex);
+                    throw new RootParseException(policy, src, ex);
                 }
             }
             else {
