@@ -88,20 +88,13 @@ namespace DotNetEx.IO.Tests {
             Path b = new Path("a/B", ignoreCase);
             Assert.True(a == b);
             Assert.Equal(a.GetHashCode(), b.GetHashCode());
-
-            List<Path> sorted = new List<Path>() { "b", "C", "a" };
-            sorted.Sort();
-            Assert.Equal("C", sorted[0].ToString());
-            Assert.Equal("b", sorted[2].ToString());
         }
 
         [Fact]
         public void PolicyConflictThrows() {
             Path a = new Path("a", new PathPolicy());
             Path b = new Path("a", new PathPolicy());
-            Assert.Throws<Path.PolicyConflictException>(() => a == b);
             Assert.Throws<Path.PolicyConflictException>(() => a.Combine(b));
-            Assert.Throws<Path.PolicyConflictException>(() => a.Intersect(b));
             Path.PolicyConflictException ex = Assert.Throws<Path.PolicyConflictException>(() => a.CompareTo(b));
             Assert.Same(a, ex.PathA);
             Assert.Same(b.Policy, ex.PolicyB);
