@@ -124,10 +124,10 @@ namespace DotNetEx.IO {
         public override int GetHashCode() {
             string path = ToString();
             if (string.IsNullOrWhiteSpace(path)) string.Empty.GetHashCode();
-            // The hash is taken on upper-cased text under ignore-case policies, so paths that
-            // compare equal without case also hash alike.
+            // The hash is taken on invariant upper-cased text under ignore-case policies, so paths
+            // that compare equal without case also hash alike, whatever the current culture.
             if ((Policy ?? PathPolicy.Current).IsIgnoreCase ?? PathPolicy.Default.IsIgnoreCase.Value)
-                return path.ToUpper().GetHashCode();
+                return path.ToUpperInvariant().GetHashCode();
             else
                 return path.GetHashCode();
         }
@@ -173,8 +173,8 @@ namespace DotNetEx.IO {
 
         #region Constructor
         static Path() {
-            // Empty is shared by every caller, and UnsafeInitialized hands it out. Code that
-            // changes a returned path must not change this instance.
+            // Empty is shared by every caller, so UnsafeInitialized and RelationTo hand out new
+            // empty paths instead. Code that changes a returned path never changes this instance.
             Empty = new Path();
         }
 
@@ -467,13 +467,9 @@ namespace DotNetEx.IO {
 
                 Path.GetDirectoryParsedStrings(ref parentPath, ref separatorPath, ref namePath, m_relation, Policy);
 
-                string parentPath2 = null;
-                string separatorPath2 = null;
-                string namePath2 = null;
                 string relation = null;
 
                 if (value != null) relation = value.m_relation;
-                Path.GetDirectoryParsedStrings(ref parentPath2, ref separatorPath2, ref namePath2, relation, Policy);
                 // If the current relation has no separator, the policy's first separator is
                 // borrowed to join the new parent. An empty string is used if the policy has none.
                 if (string.IsNullOrWhiteSpace(separatorPath)) {
@@ -483,10 +479,10 @@ namespace DotNetEx.IO {
                     }
                 }
 
-                // Only the parent part of the value's relation is used. The value's last element
-                // is discarded, and this path's own last element is kept after it.
-                if (string.IsNullOrWhiteSpace(parentPath2)) m_relation = namePath;
-                else m_relation = parentPath2 + separatorPath + namePath;
+                // The value's whole relation becomes the parent, and this path's own last element
+                // is kept after it.
+                if (string.IsNullOrWhiteSpace(relation)) m_relation = namePath;
+                else m_relation = relation + separatorPath + namePath;
             }
         }
 
@@ -661,8 +657,8 @@ namespace DotNetEx.IO {
             result.MergePolicy(target);
             IPathPolicy policy = result.Policy ?? PathPolicy.Current;
             // A relative path cannot be written without a parent-directory name and at least one
-            // separator, so the shared Empty is returned instead.
-            if (string.IsNullOrEmpty(policy.RelativeParentDirectoryName) || policy.DirectorySeparators == null || policy.DirectorySeparators.Count <= 0) return Path.Empty;
+            // separator, so a new empty path is returned instead.
+            if (string.IsNullOrEmpty(policy.RelativeParentDirectoryName) || policy.DirectorySeparators == null || policy.DirectorySeparators.Count <= 0) return new Path();
             // An out-of-range separator index, including the default -1, falls back to the
             // policy's first separator.
             if (directorySeparatorIndex < 0 || policy.DirectorySeparators.Count <= directorySeparatorIndex) directorySeparatorIndex = 0;
@@ -974,9 +970,9 @@ namespace DotNetEx.IO {
                     if (0 < resultElm.Count) resultElm.RemoveAt(resultElm.Count - 1);
                 }
                 else {
-                    // Separator runs collapse to one character, or to the requested separator when
-                    // one is given. Example: "a//b" becomes "a/b".
-                    if (1 < sep.Length) {
+                    // Separator runs collapse to one character, and every separator becomes the
+                    // requested one when one is given. Example: "a//b" becomes "a/b".
+                    if (1 < sep.Length || newSep != null) {
                         if (newSep != null) {
                             sep = newSep;
                         }
@@ -1131,9 +1127,9 @@ namespace DotNetEx.IO {
         private static Path UnsafeInitialized(string root, string relation, IPathPolicy policy) {
             if (string.IsNullOrWhiteSpace(root)) root = string.Empty;
             if (string.IsNullOrWhiteSpace(relation)) relation = string.Empty;
-            // With nothing to hold and no policy, the shared Empty instance is returned instead of
-            // a new one.
-            if (policy == null && root == string.Empty && relation == string.Empty) return Path.Empty;
+            // With nothing to hold and no policy, a new empty path is returned, never the shared
+            // Empty, as callers may change what they are given.
+            if (policy == null && root == string.Empty && relation == string.Empty) return new Path();
 
             Path result = new Path();
             result.m_relation = relation;

@@ -88,6 +88,16 @@ namespace DotNetEx.IO.Tests {
             Path b = new Path("a/B", ignoreCase);
             Assert.True(a == b);
             Assert.Equal(a.GetHashCode(), b.GetHashCode());
+
+            // The hash follows the ordinal ignore-case rule under any culture, Turkish included.
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try {
+                Assert.Equal(new Path("file", ignoreCase).GetHashCode(), new Path("FILE", ignoreCase).GetHashCode());
+            }
+            finally {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -136,6 +146,8 @@ namespace DotNetEx.IO.Tests {
             Assert.Equal("/home/u/b.c", path.ToString());
             path.Parent = "srv";
             Assert.Equal("/srv/b.c", path.ToString());
+            path.Parent = "srv/www";
+            Assert.Equal("/srv/www/b.c", path.ToString());
             path.Relation = "d/e";
             path.Root = Path.Empty;
             Assert.Equal("d/e", path.ToString());
@@ -148,6 +160,9 @@ namespace DotNetEx.IO.Tests {
             Path single = "a";
             Assert.False(single.HasParent);
             Assert.True(single.Parent.IsEmpty);
+            // A returned empty part is the caller's own; changing it leaves Path.Empty empty.
+            single.Parent.Combine("x");
+            Assert.True(Path.Empty.IsEmpty);
             single.Parent = "p";
             Assert.Equal("p/a", single.ToString());
 
@@ -165,6 +180,11 @@ namespace DotNetEx.IO.Tests {
             path = new Path("./a\\\\b", TwoSeparatorPolicy());
             path.RelativeNormalize(Path.TargetOption.Relation);
             Assert.Equal("a/b", path.ToString());
+
+            // A requested separator replaces single separators too, not only runs.
+            path = new Path("a\\b/c", TwoSeparatorPolicy());
+            path.RelativeNormalize(Path.TargetOption.Relation);
+            Assert.Equal("a/b/c", path.ToString());
 
             path = new Path("../a//b", TwoSeparatorPolicy());
             path.RelativeNormalize(Path.TargetOption.Relation, 1);
@@ -208,7 +228,9 @@ namespace DotNetEx.IO.Tests {
             Assert.Equal("..\\y", twoSeparators.RelationTo(new Path("a\\b\\y", twoSeparators.Policy), 1).ToString());
 
             // Without a parent-directory name no relative path can be written.
-            Assert.Same(Path.Empty, new Path("a", new PathPolicy()).RelationTo("b"));
+            Path none = new Path("a", new PathPolicy()).RelationTo("b");
+            Assert.True(none.IsEmpty);
+            Assert.NotSame(Path.Empty, none);
         }
 
         [Fact]
