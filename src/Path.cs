@@ -141,11 +141,8 @@ namespace DotNetEx.IO {
 
         #region Override for interface IComparable
         public int CompareTo(object obj) {
-            Path other = obj as Path;
             string otherStr = null;
-            if (object.ReferenceEquals(obj, null))
-            { }
-            else
+            if (!object.ReferenceEquals(obj, null))
                 otherStr = obj.ToString();
 
             // Any object is compared through its ToString text, using only this path's policy.
