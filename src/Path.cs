@@ -708,9 +708,9 @@ namespace DotNetEx.IO {
             // Each base element after the common prefix needs one step up, written with the
             // policy's parent-directory name. For base "a/b/c" and target "a/x" the common count
             // is 1, so two steps up are produced before "x".
-            int tmp = baseMatch.Count - count;
-            if (0 < tmp) {
-                string repeat = DotNetEx.String.Extention.Repeat(newSep + policy.RelativeParentDirectoryName, tmp - 1);
+            int upCount = baseMatch.Count - count;
+            if (0 < upCount) {
+                string repeat = DotNetEx.String.Extention.Repeat(newSep + policy.RelativeParentDirectoryName, upCount - 1);
                 resultElm.Add(policy.RelativeParentDirectoryName + repeat);
             }
 
@@ -818,11 +818,11 @@ namespace DotNetEx.IO {
             if (string.IsNullOrWhiteSpace(path)) return string.Empty;
             if (policy.DirectorySeparators == null || policy.DirectorySeparators.Count <= 0) return path;
 
-            char[] resext = new char[policy.DirectorySeparators.Count];
-            policy.DirectorySeparators.CopyTo(resext, 0);
-            int fwdExt = path.LastIndexOfAny(resext);
-            if (fwdExt < 0) return path;
-            return path.Substring(fwdExt + 1);
+            char[] separators = new char[policy.DirectorySeparators.Count];
+            policy.DirectorySeparators.CopyTo(separators, 0);
+            int lastSeparator = path.LastIndexOfAny(separators);
+            if (lastSeparator < 0) return path;
+            return path.Substring(lastSeparator + 1);
         }
 
         private static string GetExtentionName(string path, IPathPolicy policy, bool multiMatch) {
@@ -1002,8 +1002,8 @@ namespace DotNetEx.IO {
                 // Characters the policy lists as invalid are removed before the root is parsed, so
                 // they never reach either part.
                 if (policy.InvalidChars != null) {
-                    foreach (char sch in policy.InvalidChars)
-                        src = src.Replace(new string(sch, 1), string.Empty);
+                    foreach (char invalidChar in policy.InvalidChars)
+                        src = src.Replace(new string(invalidChar, 1), string.Empty);
                 }
             }
             string pathStr = null;
