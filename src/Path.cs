@@ -1033,7 +1033,7 @@ namespace DotNetEx.IO {
             // Split with no arguments splits on whitespace, so joining the pieces removes all
             // whitespace inside the root.
             if (policy.IsRemoveWhitespaceFromRoot ?? PathPolicy.Default.IsRemoveWhitespaceFromRoot.Value)
-                root = string.Join<string>(string.Empty, root.Split());
+                root = string.Join(string.Empty, root.Split());
 
             // RemoveTrailReserved
             char[] remFilter = null;
@@ -1102,7 +1102,7 @@ namespace DotNetEx.IO {
                     elements.Add(sep + element);
                 }
 
-                path = string.Join<string>(string.Empty, elements.ToArray());
+                path = string.Join(string.Empty, elements);
                 if (string.IsNullOrWhiteSpace(path)) path = string.Empty;
             }
         }
